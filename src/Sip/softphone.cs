@@ -7,8 +7,6 @@ using System.Net.Sockets;
 using Independentsoft.Sip;
 using Independentsoft.Sip.Sdp;
 using Independentsoft.Sip.Methods;
-using LumiSoft.Net.UPnP.NAT;
-using LumiSoft.Net.SIP.Stack;
 using LumiSoft.Net.RTP;
 using LumiSoft.Net.Media;
 using LumiSoft.Net.Media.Codec.Audio;
