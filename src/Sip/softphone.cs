@@ -761,13 +761,13 @@ namespace norsaRen.Sip
                 {
                 if(OnIncomingCall != null)
                     {
-                    // IndexOf returns -1 when "sip:" is missing, and the +4 turns that into 3, so
-                    // the check on sipStart always passes for it.
-                    int sipStart = req.From.Address.IndexOf("sip:", StringComparison.InvariantCultureIgnoreCase) + 4;
+                    // IndexOf returns -1 when "sip:" is missing; the index is tested before the
+                    // four characters of "sip:" are skipped, so such an address gives no ext.
+                    int sipStart = req.From.Address.IndexOf("sip:", StringComparison.InvariantCultureIgnoreCase);
                     int sipEnd = req.From.Address.IndexOf("@", StringComparison.InvariantCultureIgnoreCase);
                     // ext is the part between "sip:" and "@", e.g. "sip:101@pbx" gives "101". The
                     // caller is kept for StatusJson until Bye clears it.
-                    caller = new { name = req.From.Name, ext = (sipStart >= 0 && sipEnd >= 0) ? req.From.Address.Substring(sipStart, sipEnd - sipStart): null, uri = req.From.Address };
+                    caller = new { name = req.From.Name, ext = (sipStart >= 0 && sipEnd >= 0) ? req.From.Address.Substring(sipStart + 4, sipEnd - sipStart - 4): null, uri = req.From.Address };
                     var jo = jsonSer.Serialize(caller);
                     ThreadPool.QueueUserWorkItem(o => OnIncomingCall(jo));
                     }
