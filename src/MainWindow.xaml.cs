@@ -168,6 +168,7 @@ namespace norsaRen
                 InitializeComponent();
 
                 InitializeTimers();
+                norsaRen.Sip.SoftPhone.Get.Init(Options.SipUser, Options.SipPassword, Options.SipDomain, Options.SipPort);
                PostInitialize();
 
                 MyNotifyIcon.Icon = ApplicationRes.Notify;
@@ -386,6 +387,7 @@ namespace norsaRen
                             {
                                 try
                                 {
+                                    ShowIncommingCallDialog(name);
                                 }
                                 catch (Exception ex)
                                 {
@@ -503,6 +505,8 @@ namespace norsaRen
                             nextState = States.Locked;
                             break;
                         case Actions.Disconnect:
+                            disconnected();
+                            nextState = States.Disconnected;
                             break;
                     }
                     break;
@@ -528,6 +532,9 @@ namespace norsaRen
                             }
                             break;
                         case Actions.Connect:
+                            tryToConnect();
+                            connected();
+                            nextState = States.Connected;
                             break;
                     }
                     break;
@@ -558,6 +565,7 @@ namespace norsaRen
 
         private void Navigate(string url)
         {
+            browser.Load(url);
         }
 
         private void PostInitialize()
@@ -868,6 +876,13 @@ namespace norsaRen
             {  
                 if (Options.ShowInTaskBar != ShowInTaskbar)
                     ShowInTaskbar = Options.ShowInTaskBar;
+
+                // The old client unregisters and frees its port before the phone starts with the new account.
+                ThreadPool.QueueUserWorkItem(new WaitCallback((object o) =>
+                {
+                    norsaRen.Sip.SoftPhone.Get.Disconnect();
+                    norsaRen.Sip.SoftPhone.Get.Init(Options.SipUser, Options.SipPassword, Options.SipDomain, Options.SipPort);
+                }));
             }
         }
 

@@ -232,6 +232,9 @@ namespace Independentsoft.Sip
         {
             get
             {
+                // An empty name would resolve to this host itself.
+                if (string.IsNullOrEmpty(domain))
+                    throw new InvalidOperationException("No SIP domain is set.");
                 IPAddress address = Dns.GetHostAddresses(domain).First(a => a.AddressFamily == LocalIPEndPoint.AddressFamily);
                 return new IPEndPoint(address, port);
             }
