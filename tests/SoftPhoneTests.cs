@@ -90,11 +90,14 @@ namespace norsaRen.Tests
         }
 
         [PhoneFact]
-        public void RegistrationAnswersTheChallengeAndReachesFree()
+        public void RegistrationAnswersTheChallengeWithTheDigestAndReachesFree()
         {
-            Register("secret");
+            Register("secret", "none");
+            WaitFor(() => SoftPhone.Get.State == PhoneStatus.Free);
+            Disconnect();
 
-            Assert.Equal(PhoneStatus.Free, SoftPhone.Get.State);
+            Register("secret", "auth");
+            WaitFor(() => SoftPhone.Get.State == PhoneStatus.Free);
             Assert.Equal("Телефония готова", SoftPhone.Get.StatusLabel);
         }
 
@@ -179,11 +182,12 @@ namespace norsaRen.Tests
         }
 
         /// <summary>
-        /// Init with the account, as the main window starts the phone, against SIPp's registrar.
+        /// Init with the account, as the main window starts the phone, against SIPp's registrar;
+        /// qop is what its challenge offers.
         /// </summary>
-        private static void Register(string password)
+        private static void Register(string password, string qop = "auth")
         {
-            using (Process pbx = Sipp("register.xml", "-p " + PbxPort))
+            using (Process pbx = Sipp("register.xml", "-p " + PbxPort + " -key qop " + qop))
             {
                 SoftPhone.Get.Init("alice", password, Domain, PbxPort);
                 Exit(pbx);
