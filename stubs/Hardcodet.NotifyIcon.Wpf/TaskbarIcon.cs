@@ -7,9 +7,10 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Markup;
 using H.NotifyIcon.Core;
 
-// H.NotifyIcon.Wpf maps the Hardcodet XML namespace to its own types, and the XAML compiler takes
-// its mapping first; this namespace stands in for the Hardcodet one, so that tb:TaskbarIcon is the
-// type below.
+// H.NotifyIcon.Wpf maps the same XML namespace to its own types, and the XAML compiler takes its
+// mapping first; the second namespace, compatible with the first, makes tb:TaskbarIcon the type
+// below.
+[assembly: XmlnsDefinition("http://www.hardcodet.net/taskbar", "Hardcodet.Wpf.TaskbarNotification")]
 [assembly: XmlnsDefinition("http://www.hardcodet.net/taskbar/stand-in", "Hardcodet.Wpf.TaskbarNotification")]
 [assembly: XmlnsCompatibleWith("http://www.hardcodet.net/taskbar", "http://www.hardcodet.net/taskbar/stand-in")]
 
