@@ -81,7 +81,7 @@ namespace Independentsoft.Sip
         private readonly Dictionary<string, Transaction> transactions = new Dictionary<string, Transaction>();
         private int sequence;
         private string registeredContact;
-        private UdpClient socket;
+        private volatile UdpClient socket;
 
         public SipClient(string domain, int port, ProtocolType protocol, string user, string password)
         {

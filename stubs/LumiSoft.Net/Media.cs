@@ -144,7 +144,7 @@ namespace LumiSoft.Net.Media
                     timer.Dispose();
                 else if (codecs.TryGetValue(stream.Session.Payload, out codec))
                     stream.Send(codec.Encode(device.Read(8000 * audioFrameSize / 1000 * 2)));
-            }, null, 0, audioFrameSize);
+            }, null, audioFrameSize, audioFrameSize);
         }
     }
 
