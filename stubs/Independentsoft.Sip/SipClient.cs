@@ -215,7 +215,7 @@ namespace Independentsoft.Sip
 
         public void AcceptRequest(Request request)
         {
-            SendResponse(new Response { StatusCode = 200 }, request);
+            SendResponseOK(request);
         }
 
         public void SendResponseBusyHere(Request request)
