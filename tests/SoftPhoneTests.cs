@@ -136,9 +136,17 @@ namespace norsaRen.Tests
         public void DeclineCancelAndCallersByeEndTheCall()
         {
             Register("secret");
-            using (Process caller = Sipp("decline.xml", "-p 5072 " + Domain + ":5060"))
+            using (Process caller = Sipp("decline.xml", "-p 5072 -rtp_echo " + Domain + ":5060"))
             {
-                // Bye while ringing: 486. The caller's address is sips:, so it gives no ext.
+                // The caller's BYE after the answer: 200.
+                Assert.StartsWith("incoming", Next());
+                SoftPhone.Get.Answer();
+                Assert.Equal("conversation", Next());
+                Assert.Equal("over", Next());
+                Assert.Equal(PhoneStatus.Free, SoftPhone.Get.State);
+
+                // Bye while ringing, after a call the caller ended: 486. The caller's address is
+                // sips:, so it gives no ext.
                 Assert.Contains("\"ext\":null", Next());
                 SoftPhone.Get.Bye();
                 Assert.Equal(PhoneStatus.Free, SoftPhone.Get.State);
@@ -148,12 +156,6 @@ namespace norsaRen.Tests
                 Assert.StartsWith("incoming", Next());
                 Assert.Equal("over", Next());
                 WaitFor(() => SoftPhone.Get.State == PhoneStatus.Free);
-
-                // The caller's BYE after the answer: 200.
-                Assert.StartsWith("incoming", Next());
-                SoftPhone.Get.Answer();
-                Assert.Equal("over", Next());
-                Assert.Equal(PhoneStatus.Free, SoftPhone.Get.State);
                 Exit(caller);
             }
         }

@@ -328,14 +328,13 @@ namespace norsaRen.Sip
                 }
             this.CleanOnCallOver();
             this.caller = null;
-            conversationIs = false;
             }
 
         #region Rtp
 
         /// <summary>
-        /// Closes RTP, forgets the dialog and invite, returns to Free and tells listeners on a pool
-        /// thread so the SIP thread is not blocked by UI work.
+        /// Closes RTP, forgets the dialog and invite, ends the conversation, returns to Free and
+        /// tells listeners on a pool thread so the SIP thread is not blocked by UI work.
         /// </summary>
         private void CleanOnCallOver()
             {
@@ -353,6 +352,7 @@ namespace norsaRen.Sip
             rtpSession = null;
             mediaResponse = null;
             currentInvite = null;
+            conversationIs = false;
             State = PhoneStatus.Free;
             if (OnCallOvered != null)
                 {
