@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using norsaRen.Sip;
@@ -183,6 +184,20 @@ namespace norsaRen.Tests
             Assert.Equal(PhoneStatus.NotConnected, SoftPhone.Get.State);
         }
 
+        [PhoneFact]
+        public void DisconnectFreesThePortWhenUnregisteringFails()
+        {
+            // The first start: no SIP domain yet, so the first pulse binds 5060 and fails.
+            SoftPhone.Get.Init("alice", "secret", "", PbxPort);
+            WaitFor(() => IsBound(5060));
+
+            SoftPhone.Get.Disconnect();
+
+            Assert.False(IsBound(5060));
+            Register("secret");
+            WaitFor(() => SoftPhone.Get.State == PhoneStatus.Free);
+        }
+
         /// <summary>
         /// Init with the account, as the main window starts the phone, against SIPp's registrar;
         /// qop is what its challenge offers.
@@ -202,6 +217,29 @@ namespace norsaRen.Tests
             {
                 SoftPhone.Get.Disconnect();
                 Exit(pbx);
+            }
+        }
+
+        /// <summary>
+        /// Whether a socket is bound on the port: a datagram to a free one gets the ICMP
+        /// port-unreachable error, which a connected socket reports on receive.
+        /// </summary>
+        private static bool IsBound(int port)
+        {
+            using (UdpClient probe = new UdpClient(Domain, port))
+            {
+                probe.Client.ReceiveTimeout = 500;
+                probe.Send(new byte[1], 1);
+                try
+                {
+                    IPEndPoint from = null;
+                    probe.Receive(ref from);
+                    return true;
+                }
+                catch (SocketException e)
+                {
+                    return e.SocketErrorCode != SocketError.ConnectionRefused;
+                }
             }
         }
 

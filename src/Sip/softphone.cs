@@ -486,8 +486,16 @@ namespace norsaRen.Sip
                 // Stopping the timer first keeps a pulse from re-registering during or after
                 // Unregister.
                 if (timer != null) timer.Change(-1, -1);
-                this.sipClient.Unregister(this.Realm, "sip:" + this.User + "@" + this.Realm);
-                this.sipClient.Disconnect();
+                try
+                    {
+                    this.sipClient.Unregister(this.Realm, "sip:" + this.User + "@" + this.Realm);
+                    }
+                finally
+                    {
+                    // The socket is closed even when unregistering fails, so that the next Init
+                    // can bind port 5060 again.
+                    this.sipClient.Disconnect();
+                    }
                 State = Sip.PhoneStatus.NotConnected;
                 }
             catch(Exception ex)
