@@ -172,6 +172,8 @@ namespace norsaRen.Tests
                 Exit(callee);
             }
             SoftPhone.Get.Bye();
+            // OnCallOvered runs on the pool: Dispose must not take the handler away before.
+            Assert.Equal("over", Next());
         }
 
         [PhoneFact]
