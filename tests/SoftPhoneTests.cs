@@ -100,6 +100,13 @@ namespace norsaRen.Tests
             Register("secret", "auth");
             WaitFor(() => SoftPhone.Get.State == PhoneStatus.Free);
             Assert.Equal("Телефония готова", SoftPhone.Get.StatusLabel);
+
+            // Init again without Disconnect: the earlier client is closed, so that after
+            // Disconnect nothing holds port 5060.
+            Register("secret");
+            WaitFor(() => SoftPhone.Get.State == PhoneStatus.Free);
+            Disconnect();
+            Assert.False(IsBound(5060));
         }
 
         [PhoneFact]
@@ -164,6 +171,8 @@ namespace norsaRen.Tests
         [PhoneFact]
         public void OutgoingCallSendsTheOfferAndAcknowledgesTheAnswer()
         {
+            // Before Init and registration the call is not placed, and Call says so.
+            Assert.ThrowsAny<Exception>(() => SoftPhone.Get.Call("sip:200@" + Domain));
             Register("secret");
             using (Process callee = Sipp("outgoing.xml", "-p " + PbxPort))
             {

@@ -23,7 +23,8 @@ namespace norsaRen.Sip
             call.Click += (sender, e) =>
             {
                 string contact = addressBox.Text;
-                Task.Run(() => SoftPhone.Get.Call(contact));
+                Task.Run(() => SoftPhone.Get.Call(contact)).ContinueWith(
+                    placing => MessageBox.Show(placing.Exception.InnerException.Message, Text), TaskContinuationOptions.OnlyOnFaulted);
             };
             Button hangUp = new Button { Text = "Hang up", Location = new Point(233, 45) };
             hangUp.Click += (sender, e) => Task.Run(() => SoftPhone.Get.Bye());

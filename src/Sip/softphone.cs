@@ -81,9 +81,12 @@ namespace norsaRen.Sip
 
         void SoftPhone_OnStatusChanged(PhoneStatus  obj)
             {
+            // Handlers run on pool threads in any order, so the ring starts only while the phone
+            // is still ringing, and start and stop do not overlap.
+            lock (ringtonLock)
             try
                 {
-                if(obj == PhoneStatus.RingingIn)
+                if(obj == PhoneStatus.RingingIn && State == PhoneStatus.RingingIn)
                     {
                     PlayRington();
                     }
@@ -175,6 +178,13 @@ namespace norsaRen.Sip
                 this.Password = password;
                 this.Realm = domain;
                 this.Port = Convert.ToInt32(port);
+                // A client from an earlier Init is unhooked and closed, so that it frees port 5060.
+                if (this.sipClient != null)
+                    {
+                    this.sipClient.ReceiveRequest -= this.sipClient_ReceiveRequest;
+                    this.sipClient.ReceiveResponse -= this.sipClient_ReceiveResponse;
+                    this.sipClient.Disconnect();
+                    }
                 Independentsoft.Sip.ProtocolType transport = Independentsoft.Sip.ProtocolType.Udp;
                 this.sipClient = new Independentsoft.Sip.SipClient(this.Realm, this.Port, transport, this.User, this.Password);
                 this.sipClient.ReceiveRequest += new Independentsoft.Sip.ReceiveRequestEventHandler(this.sipClient_ReceiveRequest);
@@ -263,6 +273,8 @@ namespace norsaRen.Sip
                 }
             catch (Exception ex)
                 {
+                // Rethrown so the caller can tell that the call was not placed.
+                throw;
                 }
             }
 
@@ -297,7 +309,7 @@ namespace norsaRen.Sip
             media.MediaFormats.Add("8");
             media.Attributes.Add("rtpmap:", "0 PCMU/8000");
             media.Attributes.Add("rtpmap:", "8 PCMA/8000");
-            media.Attributes.Add("rtpmap:", "silenceSupp:off - - - -");
+            media.Attributes.Add("silenceSupp:", "off - - - -");
             sd.Media.Add(media);
 
             return sd;
@@ -333,13 +345,20 @@ namespace norsaRen.Sip
         #region Rtp
 
         /// <summary>
-        /// Closes RTP, forgets the dialog and invite, ends the conversation, returns to Free and
-        /// tells listeners on a pool thread so the SIP thread is not blocked by UI work.
+        /// Stops the sound in and out, closes RTP, forgets the dialog and invite, ends the
+        /// conversation, returns to Free and tells listeners on a pool thread so the SIP thread is
+        /// not blocked by UI work.
         /// </summary>
         private void CleanOnCallOver()
             {
             try
                 {
+                if (audioIn != null) audioIn.Stop();
+                lock (audioOuts)
+                    {
+                    foreach (AudioOut_RTP audioOut in audioOuts) audioOut.Stop();
+                    audioOuts.Clear();
+                    }
                 if (rtpSession != null)
                     {
                     rtpSession.Close(null);
@@ -349,6 +368,7 @@ namespace norsaRen.Sip
                 {
                 ex.ToString();
                 }
+            audioIn = null;
             rtpSession = null;
             mediaResponse = null;
             currentInvite = null;
@@ -381,7 +401,7 @@ namespace norsaRen.Sip
                 // The first format the remote side lists becomes the send payload, e.g. "8"
                 // answers with PCMA.
                 this.rtpSession.Payload = Convert.ToInt32(sDP_MediaDescription.MediaFormats[0]);
-                this.rtpSession.StreamMode = RTP_StreamMode.Receive;
+                this.rtpSession.StreamMode = RTP_StreamMode.SendReceive;
                 this.rtpSession.RemoveTargets();
                 // The conversation is marked as started only when remote audio first arrives, not
                 // when the 200 OK is exchanged.
@@ -389,6 +409,7 @@ namespace norsaRen.Sip
                     {
                     AudioOut_RTP audioOut_RTP = new AudioOut_RTP(m_pAudioOutDevice, ee.Stream, m_pAudioCodecs);
                     audioOut_RTP.Start();
+                    lock (audioOuts) audioOuts.Add(audioOut_RTP);
                     conversationIs = true;
                     State = PhoneStatus.ConversationIs;
                     if (OnBeginedConversation != null)
@@ -407,6 +428,7 @@ namespace norsaRen.Sip
                 // Each packet carries 20 ms of audio; at 8000 Hz that is 160 samples.
                 AudioIn_RTP aout = new AudioIn_RTP(audioInDevice, 20, m_pAudioCodecs, this.rtpSession.CreateSendStream());
                 aout.Start();
+                audioIn = aout;
                 }
             catch (Exception ex)
                 {
@@ -582,6 +604,9 @@ namespace norsaRen.Sip
         private volatile Request currentInvite = null;
         private volatile bool conversationIs = false;
         private WavePlayer ringtonPlayer = null;
+        private readonly object ringtonLock = new object();
+        private AudioIn_RTP audioIn = null;
+        private readonly List<AudioOut_RTP> audioOuts = new List<AudioOut_RTP>();
         private object caller;
         volatile PhoneStatus state = PhoneStatus.NotConnected;
         private DateTime? startConversation = null;
@@ -592,11 +617,7 @@ namespace norsaRen.Sip
                 {
                 if (e.Request.Method == SipMethod.Ack)
                     {
-                    Response response = new Response();
-                    response.StatusCode = 200;
-                    response.Header.Add(StandardHeader.Via, e.Request.Header[StandardHeader.Via]);
-                    response.Header.Add(StandardHeader.To, e.Request.Header[StandardHeader.To]);
-                    sipClient.SendResponse(response, e.Request);
+                    // An ACK is never answered.
                     }
                 else
                     if (e.Request.Method == SipMethod.Invite)

@@ -133,7 +133,7 @@ namespace LumiSoft.Net.Media
         }
 
         /// <summary>
-        /// Starts sending; it stops when the session is closed.
+        /// Starts sending; it stops at Stop, or when the session is closed.
         /// </summary>
         public void Start()
         {
@@ -145,6 +145,11 @@ namespace LumiSoft.Net.Media
                 else if (codecs.TryGetValue(stream.Session.Payload, out codec))
                     stream.Send(codec.Encode(device.Read(8000 * audioFrameSize / 1000 * 2)));
             }, null, audioFrameSize, audioFrameSize);
+        }
+
+        public void Stop()
+        {
+            timer.Dispose();
         }
     }
 
@@ -167,12 +172,19 @@ namespace LumiSoft.Net.Media
 
         public void Start()
         {
-            stream.PacketReceived += (payloadType, payload) =>
-            {
-                AudioCodec codec;
-                if (codecs.TryGetValue(payloadType, out codec))
-                    device.Write(codec.Decode(payload));
-            };
+            stream.PacketReceived += Play;
+        }
+
+        public void Stop()
+        {
+            stream.PacketReceived -= Play;
+        }
+
+        private void Play(int payloadType, byte[] payload)
+        {
+            AudioCodec codec;
+            if (codecs.TryGetValue(payloadType, out codec))
+                device.Write(codec.Decode(payload));
         }
     }
 }

@@ -1,6 +1,7 @@
 // Replacement for LumiSoft.Net.RTP, which the registry does not serve: RTP (RFC 3550) over UDP.
 // A session binds its RTP address, raises NewReceiveStream for the first packet of each new
-// SSRC and sends its send streams' packets to every target. RTCP is not sent.
+// SSRC and, in SendReceive mode, sends its send streams' packets to every target. RTCP is not
+// sent.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -13,7 +14,8 @@ namespace LumiSoft.Net.RTP
 {
     public enum RTP_StreamMode
     {
-        Receive
+        Receive,
+        SendReceive
     }
 
     public static class RTP_Utils
@@ -166,6 +168,9 @@ namespace LumiSoft.Net.RTP
 
         internal void Send(byte[] packet)
         {
+            // A receive-only session sends nothing.
+            if (StreamMode != RTP_StreamMode.SendReceive)
+                return;
             lock (targets)
             {
                 foreach (IPEndPoint target in targets)
