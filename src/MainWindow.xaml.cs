@@ -30,6 +30,7 @@ namespace norsaRen
         {
             public delegate void MethodContainer();
             public event MethodContainer onNoty;
+            private readonly object notyLock = new object();
 
             public void OnFrameLoadEnd(object sender, FrameLoadEndEventArgs e)
             {
@@ -51,10 +52,13 @@ namespace norsaRen
                 Console.WriteLine(c);
                 Console.WriteLine(q);
 
-                // The text goes through a static slot rather than the event, so two notifications
-                // raised close together can show the later text twice.
-                MyStaticValues.ntext = a;
-                onNoty();
+                // The text goes through a static slot rather than the event; the lock keeps a second
+                // notification from replacing it before the first one is shown.
+                lock (notyLock)
+                {
+                    MyStaticValues.ntext = a;
+                    onNoty();
+                }
 
             }
 
@@ -151,7 +155,8 @@ namespace norsaRen
         /// <summary>
         /// DataPath is not used. Cef.Initialize must run before InitializeComponent, because the
         /// XAML creates the ChromiumWebBrowser. Cef can be initialized only once per process, so a
-        /// second MainWindow would fail here and only a message box would be shown.
+        /// second MainWindow would fail here: a failure is shown in a message box and passed on, so
+        /// that no half-built window is shown.
         /// </summary>
         public MainWindow(string DataPath = null)
         {
@@ -193,7 +198,7 @@ namespace norsaRen
 
 
 
-            } catch (Exception e) { MessageBox.Show(e.Message); }
+            } catch (Exception e) { MessageBox.Show(e.Message); throw; }
         }
 
         /// <summary>
@@ -804,6 +809,9 @@ namespace norsaRen
             {
                 e.Cancel = true;
             }
+            // Session notifications must be unregistered before the window is destroyed.
+            else if (registered)
+                WTSUnRegisterSessionNotification(new WindowInteropHelper(this).Handle);
         }
 
         private bool screenSaverStarted = false;
@@ -811,9 +819,8 @@ namespace norsaRen
 
 
         /// <summary>
-        /// This polls every 5 s. While the screen saver runs, Lock is sent on each tick. When it is
-        /// not running, Unlock is sent on each tick, which moves Locked to Init even if the lock
-        /// came from the session and not the screen saver.
+        /// This polls every 5 s. While the screen saver runs, Lock is sent on each tick. Unlock is
+        /// sent once, on the first tick after it ended, so a lock from the session stays.
         /// </summary>
         private void timerScreenSaverCheck_Tick(object sender, EventArgs e)
         {
@@ -834,10 +841,10 @@ namespace norsaRen
                     {
                         LogHelper.WriteLogEntry("screensaver ended");
                         screenSaverStarted = false;
-                    }
 
-                    // screenSaverRunning is always false here, so this always sends Unlock.
-                    process(screenSaverRunning == false ? Actions.Unlock : Actions.Lock);
+                        // screenSaverRunning is always false here, so this always sends Unlock.
+                        process(screenSaverRunning == false ? Actions.Unlock : Actions.Lock);
+                    }
                 }
 
             }
@@ -1004,6 +1011,10 @@ namespace norsaRen
         {
             NotificationWPF curNitify = (NotificationWPF)sender;
             curNitify.Close();
+            // Forgotten as well, so that a later notification with the same id shows.
+            foreach (string key in new List<string>(_listNotificationsWPF.Keys))
+                if (_listNotificationsWPF[key] == curNitify)
+                    _listNotificationsWPF.Remove(key);
 
             NotificationInfo ni = (NotificationInfo)curNitify.Tag;
         }
@@ -1218,7 +1229,10 @@ namespace norsaRen
 
         private void Window_Closed(object sender, EventArgs e)
         {
-            
+            timerSoftPhoneStatus.Dispose();
+            Microsoft.Win32.SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
+            MyNotifyIcon.Dispose();
+            Cef.Shutdown();
         }
 
         /// <summary>

@@ -16,6 +16,10 @@ namespace CefSharp
         {
             return true;
         }
+
+        public static void Shutdown()
+        {
+        }
     }
 
     public static class CefSharpSettings
