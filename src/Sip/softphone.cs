@@ -388,26 +388,26 @@ namespace norsaRen.Sip
             {
             try
                 {
-                Dictionary<int, AudioCodec> m_pAudioCodecs = new Dictionary<int, AudioCodec>();
-                m_pAudioCodecs.Add(0, new PCMU());
-                m_pAudioCodecs.Add(8, new PCMA());
-                AudioOutDevice m_pAudioOutDevice = AudioOut.Devices[0];
+                Dictionary<int, AudioCodec> audioCodecs = new Dictionary<int, AudioCodec>();
+                audioCodecs.Add(0, new PCMU());
+                audioCodecs.Add(8, new PCMA());
+                AudioOutDevice audioOutDevice = AudioOut.Devices[0];
                 AudioInDevice audioInDevice = AudioIn.Devices[0];
                 RTP_MultimediaSession rtpMultimediaSession = new RTP_MultimediaSession(RTP_Utils.GenerateCNAME());
                 // Binds on every local address at 20000/20001 with an 8000 Hz clock, matching the
                 // ports and codecs in GetSDP.
                 this.rtpSession = rtpMultimediaSession.CreateSession(new RTP_Address(IPAddress.Any, 20000, 20001), new RTP_Clock(0, 8000));
-                SDP_MediaDescription sDP_MediaDescription = answer.MediaDescriptions[0];
+                SDP_MediaDescription mediaDescription = answer.MediaDescriptions[0];
                 // The first format the remote side lists becomes the send payload, e.g. "8"
                 // answers with PCMA.
-                this.rtpSession.Payload = Convert.ToInt32(sDP_MediaDescription.MediaFormats[0]);
+                this.rtpSession.Payload = Convert.ToInt32(mediaDescription.MediaFormats[0]);
                 this.rtpSession.StreamMode = RTP_StreamMode.SendReceive;
                 this.rtpSession.RemoveTargets();
                 // The conversation is marked as started only when remote audio first arrives, not
                 // when the 200 OK is exchanged.
                 rtpSession.NewReceiveStream += (object s, RTP_ReceiveStreamEventArgs ee) =>
                     {
-                    AudioOut_RTP audioOut_RTP = new AudioOut_RTP(m_pAudioOutDevice, ee.Stream, m_pAudioCodecs);
+                    AudioOut_RTP audioOut_RTP = new AudioOut_RTP(audioOutDevice, ee.Stream, audioCodecs);
                     audioOut_RTP.Start();
                     lock (audioOuts) audioOuts.Add(audioOut_RTP);
                     conversationIs = true;
@@ -418,17 +418,17 @@ namespace norsaRen.Sip
                         }
                     };
 
-                string address = this.GetSdpHost(answer, sDP_MediaDescription);
+                string address = this.GetSdpHost(answer, mediaDescription);
                 if (address != "0.0.0.0")
                     {
-                    RTP_Address rTP_Address2 = this.GetRtpTarget(answer, sDP_MediaDescription);
-                    this.rtpSession.AddTarget(rTP_Address2);
+                    RTP_Address rtpTarget = this.GetRtpTarget(answer, mediaDescription);
+                    this.rtpSession.AddTarget(rtpTarget);
                     }
                 this.rtpSession.Start();
                 // Each packet carries 20 ms of audio; at 8000 Hz that is 160 samples.
-                AudioIn_RTP aout = new AudioIn_RTP(audioInDevice, 20, m_pAudioCodecs, this.rtpSession.CreateSendStream());
-                aout.Start();
-                audioIn = aout;
+                AudioIn_RTP audioIn_RTP = new AudioIn_RTP(audioInDevice, 20, audioCodecs, this.rtpSession.CreateSendStream());
+                audioIn_RTP.Start();
+                audioIn = audioIn_RTP;
                 }
             catch (Exception ex)
                 {
@@ -543,7 +543,7 @@ namespace norsaRen.Sip
             string address = (mediaStream.Connection != null ? mediaStream.Connection.Address : null);
             if (address == null)
                 {
-                address = (sdp.Connection.Address != null ? sdp.Connection.Address : null);
+                address = sdp.Connection.Address;
                 if (address == null)
                     {
                     throw new ArgumentException("Invalid SDP message, global or per media 'c'(Connection) attribute is missing.");
@@ -585,7 +585,7 @@ namespace norsaRen.Sip
             string address = (mediaStream.Connection != null ? mediaStream.Connection.Address : null);
             if (address == null)
                 {
-                address = (sdp.Connection.Address != null ? sdp.Connection.Address : null);
+                address = sdp.Connection.Address;
                 if (address == null)
                     {
                     throw new ArgumentException("Invalid SDP message, global or per media 'c'(Connection) attribute is missing.");
