@@ -45,20 +45,19 @@ namespace norsaRen.Sip
 
 
         /// <summary>
-        /// Runs on Closing; unsubscribing here keeps the singleton phone from holding closed
-        /// windows.
+        /// Unsubscribing here keeps the singleton phone from holding closed windows.
         /// </summary>
-        private void Window_Deactivated(object sender, EventArgs e)
+        private void Window_Closing(object sender, EventArgs e)
             {
             SoftPhone.Get.OnCallOvered -= Get_OnCallOvered;
             SoftPhone.Get.OnBeginedConversation -= Get_OnBeginedConversation;
             }
 
         /// <summary>
-        /// Runs on Loaded. If the call stopped ringing before the window showed, it closes right
-        /// away instead of subscribing.
+        /// If the call stopped ringing before the window showed, it closes right away instead of
+        /// subscribing.
         /// </summary>
-        private void Window_Activated(object sender, EventArgs e)
+        private void Window_Loaded(object sender, EventArgs e)
             {
             if (SoftPhone.Get.State != PhoneStatus.RingingIn)
                 {
