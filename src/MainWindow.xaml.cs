@@ -119,7 +119,7 @@ namespace norsaRen
         private static MainWindow instance = null;
 
         /// <summary>
-        /// Also never read in the shown code.
+        /// Never read.
         /// </summary>
         private System.DateTime lastPopupClose = DateTime.MinValue;
 
@@ -134,7 +134,7 @@ namespace norsaRen
         private bool registered = false;
 
         /// <summary>
-        /// Not read anywhere in the shown code.
+        /// Never read.
         /// </summary>
         private int itemSelected = -1;
 
@@ -207,11 +207,7 @@ namespace norsaRen
         /// </summary>
         public void show_notification()
         {
-            var Title = "Zallavex Dashboard";
-
-            var Text = MyStaticValues.ntext;
-
-            MyNotifyIcon.ShowBalloonTip(Title, Text, Hardcodet.Wpf.TaskbarNotification.BalloonIcon.Info);
+            MyNotifyIcon.ShowBalloonTip("Zallavex Dashboard", MyStaticValues.ntext, Hardcodet.Wpf.TaskbarNotification.BalloonIcon.Info);
 
 
         }
@@ -287,7 +283,7 @@ namespace norsaRen
         }
 
         /// <summary>
-        /// onlineSyncTimer is created disabled and nothing shown enables it. The screen-saver check
+        /// onlineSyncTimer is created disabled and nothing enables it. The screen-saver check
         /// starts at once, every 5 s.
         /// </summary>
         private void InitializeTimers()
@@ -454,9 +450,9 @@ namespace norsaRen
                     ShowPhoneDialog(name);
                 }
             }
-            catch (Exception mmm)
+            catch (Exception ex)
             {
-                mmm.ToString();
+                ex.ToString();
             }
         }
 
@@ -842,8 +838,7 @@ namespace norsaRen
                         LogHelper.WriteLogEntry("screensaver ended");
                         screenSaverStarted = false;
 
-                        // screenSaverRunning is always false here, so this always sends Unlock.
-                        process(screenSaverRunning == false ? Actions.Unlock : Actions.Lock);
+                        process(Actions.Unlock);
                     }
                 }
 
@@ -973,7 +968,6 @@ namespace norsaRen
             n.Click += notification_Click;
             n.FormClosed += notification_FormClosed;
             n.Disposed += notification_Disposed;
-            bool active = IsActive;
             n.Show();
             _listNotifications.Add(id, n);
         }
@@ -1015,8 +1009,6 @@ namespace norsaRen
             foreach (string key in new List<string>(_listNotificationsWPF.Keys))
                 if (_listNotificationsWPF[key] == curNitify)
                     _listNotificationsWPF.Remove(key);
-
-            NotificationInfo ni = (NotificationInfo)curNitify.Tag;
         }
 
         /// <summary>
@@ -1058,10 +1050,6 @@ namespace norsaRen
 
         void notification_FormClosed(object sender, System.Windows.Forms.FormClosedEventArgs e)
         {
-            Notification curNitify = (Notification)sender;
-
-            NotificationInfo ni = (NotificationInfo)curNitify.Tag;
-
         }
 
 
